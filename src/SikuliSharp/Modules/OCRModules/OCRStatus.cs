@@ -1,0 +1,8 @@
+namespace OCRModules
+{
+    public enum OCRStatus
+    {
+        Success,
+        Failed
+    }
+}
