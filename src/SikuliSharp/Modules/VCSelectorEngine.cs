@@ -188,7 +188,7 @@ namespace VCSelector
             string module = descriptor?.OCRModule;
             if (string.IsNullOrWhiteSpace(module)) module = "Tesseract OCR";
 
-            ClassOCRBase ocr = ClassOCRBase.GetOCR(module, null, null, (int?)null, (float?)null, null);
+            ClassOCRBase ocr = ClassOCRBase.GetOCR(module, null, null, null, null, null);
 
             float scale = descriptor?.OCRScale ?? 0f;
             if (scale <= 0f) scale = GetDefaultOCRScale(module);
